@@ -1121,6 +1121,114 @@ namespace QUARIRIX
         }
 
         /// <summary>
+        /// BLE module update, one state per tick. It sends 0x2000000B, then the image in 128-byte
+        /// chunks with 0x2000000D, then 0x2000000A. State 99 aborts this and both firmware
+        /// sequences, as in aggiorna_wifi.
+        /// </summary>
+        private unsafe void aggiorna_ble()
+        {
+            int c, i, l, h;
+            bool ret1ble = false;
+
+            switch (fase_updble)
+            {
+                case 0:
+                    // Runs only when button5_Click set aggBLE, or when checkBoxBLE is checked.
+                    // checkBoxBLE is shown by Ctrl+double-click on label2.
+                    if (aggBLE || checkBoxBLE.Checked)
+                        fase_updble = 5;
+                    else
+                        fase_updble = -1;
+                    break;
+                case 5:
+                    // The start command is sent with a zeroed 4-byte payload.
+                    for (int ii = 0; ii < USERT.Length; ii++)
+                        USERT[ii] = 0x00;
+                    fixed (Byte* buff = &USERT[0])
+                    {
+                        ret1ble = TestEra.eradll.SendDataUser(TestEra.eradll.h, (void*)buff, 0x2000000B, 4);
+                    }
+                    if (ret1ble)
+                    {
+                        label1.Text = "Updating Firmware BLE 1";
+                    }
+                    else
+                    {
+                        label1.Text = "Error...BLE 1";
+                        fase_updble = 99;
+                        break;
+                    }
+                    fase_updble = 10;
+                    break;
+                case 10:
+                    fase_updble = 15;
+                    break;
+                case 15:
+                    // The whole image is sent inside this one tick, in chunks of 128 bytes and a
+                    // shorter last one.
+                    c = 128;
+                    h = MDUpdate.Properties.Resources.BLE113_v7.Length;
+                    for (i = 0; i < h; )
+                    {
+                        if ((i + c) > h) c = h - i;
+                        for (l = 0; l < c; l++)
+                            USERT[l] = MDUpdate.Properties.Resources.BLE113_v7[i + l];
+
+                        // Up to 10 tries per chunk.
+                        for (int tentativo = 0; tentativo < 10; tentativo++)
+                        {
+                            fixed (Byte* buff = &USERT[0])
+                            {
+                                ret1ble = TestEra.eradll.SendDataUser(TestEra.eradll.h, (void*)buff, 0x2000000D, c);
+                            }
+                            if (ret1ble)
+                                break;
+                        }
+                        if (!ret1ble)
+                        {
+                            label1.Text = "Error...BLE 2";
+                            fase_updble = 99;
+                            break;
+                        }
+                        i += c;
+                        label1.Text = "Updating Firmware BLE 2 : " + i.ToString() + "/" + h.ToString();
+                        Application.DoEvents();
+                    }
+                    if (fase_updble != 99)
+                        fase_updble = 20;
+                    break;
+                case 20:
+                    fase_updble = 25;
+                    break;
+                case 25:
+                    fixed (Byte* buff = &USERT[0])
+                    {
+                        ret1ble = TestEra.eradll.SendDataUser(TestEra.eradll.h, (void*)buff, 0x2000000A, 4);
+                    }
+                    if (ret1ble)
+                    {
+                        label1.Text = "Updating Firmware BLE OK !";
+                    }
+                    else
+                    {
+                        label1.Text = "Error...BLE 3";
+                        fase_updble = 99;
+                        break;
+                    }
+                    fase_updble = 30;
+                    break;
+                case 30:
+                    fase_updble = -1;
+                    break;
+                case 99:
+                    fase_upd03 = -1;
+                    fase_upd04 = -1;
+                    fase_updble = -1;
+                    break;
+            }
+        }
+
+        /// <summary>
         /// Wi-Fi module update, one state per tick. It sends 0x1000000B and 0x1000000C, then the
         /// image in numbered chunks with 0x1000000D, then 0x1000000E and 0x1000000A. Pass-through
         /// states add 500 ms between commands. State 99 aborts this and both firmware sequences.
