@@ -51,14 +51,19 @@ namespace MDUpdate.Tests
     {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
+        static Form1 last;
+
         /// <summary>
-        /// A new Form1 as at a fresh start: no link yet and no user block read.
+        /// A new Form1 as at a fresh start: no link yet and no user block read. The one opened
+        /// before is disposed, so its timer ticks no more.
         /// </summary>
         public static Form1 Open()
         {
+            if (last != null)
+                last.Dispose();
             eradll.fLink = false;
             eradll.user = default(eradll.userdata);
-            return new Form1();
+            return last = new Form1();
         }
 
         public static T Get<T>(object o, string name) { return (T)o.GetType().GetField(name, Any).GetValue(o); }
