@@ -1309,9 +1309,9 @@ namespace QUARIRIX
                         if ((i + c) > h) c = h - i;
                         for (l = 0; l < c; l++)
                             USERT[l] = (byte)MDUpdate.Properties.Resources.wifi_1_3_0_85.GetValue(i + l);
-                        // Two bytes of the chunk number follow the data, taken from bits 16-23 and
+                        // Two bytes of the chunk number follow the data, taken from bits 8-15 and
                         // bits 0-7 of n; chunk 3 appends 0x00, 0x03.
-                        USERT[l++] = (byte)((n >> 16) & 0xff);
+                        USERT[l++] = (byte)((n >> 8) & 0xff);
                         USERT[l++] = (byte)((n & 0xff));
                         n++;
 
