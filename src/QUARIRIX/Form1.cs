@@ -542,6 +542,7 @@ namespace QUARIRIX
                         if (!Int32.TryParse(ver2[2].Substring(1, 2), out ver2_2))
                         {
                             MessageBox.Show("Errore Lettura versione Firmware", "ERROR...", MessageBoxButtons.OK);
+                            timer1.Enabled = true;
                             return;
                         }
 
@@ -573,7 +574,8 @@ namespace QUARIRIX
                     }
                 }
             }
-            catch { }
+            // A re-read that throws leaves fLink false, so the next clear tick reads again.
+            catch { TestEra.eradll.fLink = false; }
 
             // Each tick moves the active update sequence on by one state, so states are at least
             // 500 ms apart.

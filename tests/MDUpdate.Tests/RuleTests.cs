@@ -212,6 +212,50 @@ namespace MDUpdate.Tests
     }
 
     /// <summary>
+    /// A reconnection whose re-read version does not parse.
+    /// </summary>
+    public class ReconnectionTests
+    {
+        static void Drop(Form1 form, Board board)
+        {
+            board.Answering = false;
+            for (int n = 0; n < 3; n++)
+                Rig.Tick(form);
+            Assert.False(eradll.fLink);
+            board.Answering = true;
+        }
+
+        [Fact]
+        public void BuildThatDoesNotParse_WarnsAndTheTimerRunsOn()
+        {
+            using (var board = new Board("04.00.C38"))
+            {
+                Form1 form = Rig.Open();
+                board.Version = "04.00.CXY";
+                Drop(form, board);
+                var texts = Rig.Answering(DialogResult.OK, () => Rig.Tick(form));
+                Assert.Equal(new[] { "Errore Lettura versione Firmware" }, texts);
+                Assert.True(Rig.Get<Timer>(form, "timer1").Enabled);
+            }
+        }
+
+        [Fact]
+        public void ReadThatThrows_IsMadeAgainOnTheNextTick()
+        {
+            using (var board = new Board("04.00.C38"))
+            {
+                Form1 form = Rig.Open();
+                board.Version = "04.00.C4";
+                Drop(form, board);
+                Rig.Tick(form);
+                board.Version = "04.00.C40";
+                Rig.Tick(form);
+                Assert.Equal("MAGNETIC DAYS Update - firmware v.04.00.C40", form.Text);
+            }
+        }
+    }
+
+    /// <summary>
     /// The user blocks that the first tick after a connection reads.
     /// </summary>
     public class UserBlockTests
