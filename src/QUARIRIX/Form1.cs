@@ -595,7 +595,7 @@ namespace QUARIRIX
         {
             fixed (Byte* buff = &USERT[0])
             {
-                if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 100000, 402 * 10))
+                if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 100000, 402 * maxFrenoPos))
                 {
                     loadTAB(buff, maxFrenoPos);
                 }
