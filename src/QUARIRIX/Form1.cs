@@ -633,6 +633,8 @@ namespace QUARIRIX
             {
                 if (ver2[1] != "00")
                     MessageBox.Show("Firmware Not Compatible !", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                button5.Enabled = true;
+                pictureBox1.Enabled = true;
             }
         }
 
@@ -689,7 +691,11 @@ namespace QUARIRIX
 
                         ret = TestEra.eradll.SendDataUser(TestEra.eradll.h, (void*)buff, 2000000, (402 * maxFrenoPos));
                         if (!ret)
+                        {
                             MessageBox.Show("Saving Data Table ERROR", "Saving Data ERROR", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            button5.Enabled = true;
+                            pictureBox1.Enabled = true;
+                        }
                     }
                 }
             }
@@ -720,6 +726,8 @@ namespace QUARIRIX
                     else
                     {
                         MessageBox.Show("Loading Data Table ERROR", "Loading Data ERROR", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        button5.Enabled = true;
+                        pictureBox1.Enabled = true;
                         return false;
                     }
                 }
@@ -1223,6 +1231,8 @@ namespace QUARIRIX
                     fase_updble = -1;
                     break;
                 case 99:
+                    button5.Enabled = true;
+                    pictureBox1.Enabled = true;
                     fase_upd03 = -1;
                     fase_upd04 = -1;
                     fase_updble = -1;
@@ -1405,6 +1415,8 @@ namespace QUARIRIX
                     break;
                 case 99:
                     // Aborts without endupd, so the version is not re-read.
+                    button5.Enabled = true;
+                    pictureBox1.Enabled = true;
                     fase_upd03 = -1;
                     fase_upd04 = -1;
                     fase_updwifi = -1;
