@@ -812,25 +812,38 @@ namespace QUARIRIX
                     // The firmware goes to the root of the device drive as firmware.era. The
                     // bundled image is picked from the major and the letter of the third version
                     // field.
-                    if (File.Exists(driveMD + "firmware.era"))
+                    try
                     {
-                        File.Delete(driveMD + "firmware.era");
+                        if (File.Exists(driveMD + "firmware.era"))
+                        {
+                            File.Delete(driveMD + "firmware.era");
+                        }
+                        using (FileStream dest = new FileStream(driveMD + "firmware.era", FileMode.Create,
+                            FileAccess.ReadWrite))
+                        {
+                            if (ver2[0] == "01")
+                                dest.Write(MDUpdate.Properties.Resources.firmware6, 0, MDUpdate.Properties.Resources.firmware6.Length);
+                            else if (ver2[0] == "02")
+                                dest.Write(MDUpdate.Properties.Resources.firmware2_25, 0, MDUpdate.Properties.Resources.firmware2_25.Length);
+                            else if (ver2[0] == "03")
+                            {
+                                if (ver2[2].StartsWith("A"))
+                                    dest.Write(MDUpdate.Properties.Resources.firmware_03_xx_A41, 0, MDUpdate.Properties.Resources.firmware_03_xx_A41.Length);
+                                else if (ver2[2].StartsWith("B"))
+                                    dest.Write(MDUpdate.Properties.Resources.firmware_03_xx_B41, 0, MDUpdate.Properties.Resources.firmware_03_xx_B41.Length);
+                            }
+                            dest.Close();
+                        }
+                        fase_upd03 = 25;
                     }
-                    FileStream dest = new FileStream(driveMD + "firmware.era", FileMode.Create,
-                        FileAccess.ReadWrite);
-                    if (ver2[0] == "01")
-                        dest.Write(MDUpdate.Properties.Resources.firmware6, 0, MDUpdate.Properties.Resources.firmware6.Length);
-                    else if (ver2[0] == "02")
-                        dest.Write(MDUpdate.Properties.Resources.firmware2_25, 0, MDUpdate.Properties.Resources.firmware2_25.Length);
-                    else if (ver2[0] == "03")
+                    catch (IOException)
                     {
-                        if (ver2[2].StartsWith("A"))
-                            dest.Write(MDUpdate.Properties.Resources.firmware_03_xx_A41, 0, MDUpdate.Properties.Resources.firmware_03_xx_A41.Length);
-                        else if (ver2[2].StartsWith("B"))
-                            dest.Write(MDUpdate.Properties.Resources.firmware_03_xx_B41, 0, MDUpdate.Properties.Resources.firmware_03_xx_B41.Length);
+                        MessageBox.Show("Writing Firmware ERROR", "ERROR...5", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        label1.Text = "Error...5";
+                        button5.Enabled = true;
+                        pictureBox1.Enabled = true;
+                        fase_upd03 = -1;
                     }
-                    dest.Close();
-                    fase_upd03 = 25;
                     break;
                 // Pass-through states like this one only add one tick, 500 ms, between steps.
                 case 25:
@@ -1010,18 +1023,31 @@ namespace QUARIRIX
                     }
                     break;
                 case 20:
-                    if (File.Exists(driveMD + "firmware.era"))
+                    try
                     {
-                        File.Delete(driveMD + "firmware.era");
+                        if (File.Exists(driveMD + "firmware.era"))
+                        {
+                            File.Delete(driveMD + "firmware.era");
+                        }
+                        using (FileStream dest = new FileStream(driveMD + "firmware.era", FileMode.Create,
+                            FileAccess.ReadWrite))
+                        {
+                            if (ver2[2].StartsWith("C"))
+                                dest.Write(MDUpdate.Properties.Resources.firmware_04_xx_C41, 0, MDUpdate.Properties.Resources.firmware_04_xx_C41.Length);
+                            else if (ver2[2].StartsWith("D"))
+                                dest.Write(MDUpdate.Properties.Resources.firmware_04_xx_D41, 0, MDUpdate.Properties.Resources.firmware_04_xx_D41.Length);
+                            dest.Close();
+                        }
+                        fase_upd04 = 25;
                     }
-                    FileStream dest = new FileStream(driveMD + "firmware.era", FileMode.Create,
-                        FileAccess.ReadWrite);
-                    if (ver2[2].StartsWith("C"))
-                        dest.Write(MDUpdate.Properties.Resources.firmware_04_xx_C41, 0, MDUpdate.Properties.Resources.firmware_04_xx_C41.Length);
-                    else if (ver2[2].StartsWith("D"))
-                        dest.Write(MDUpdate.Properties.Resources.firmware_04_xx_D41, 0, MDUpdate.Properties.Resources.firmware_04_xx_D41.Length);
-                    dest.Close();
-                    fase_upd04 = 25;
+                    catch (IOException)
+                    {
+                        MessageBox.Show("Writing Firmware ERROR", "ERROR...5", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        label1.Text = "Error...5";
+                        button5.Enabled = true;
+                        pictureBox1.Enabled = true;
+                        fase_upd04 = -1;
+                    }
                     break;
                 case 25:
                     fase_upd04 = 30;
