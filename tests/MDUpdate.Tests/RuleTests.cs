@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using QUARIRIX;
 using TestEra;
@@ -170,6 +171,45 @@ namespace MDUpdate.Tests
                 Rig.Set(form, "fase_updwifi", (short)35);
                 Rig.Call(form, "aggiorna_wifi");
                 Assert.Equal(Rig.Resource("wifi_1_3_0_85"), board.Read(0x1000000D));
+            }
+        }
+
+        sealed class LargerWifiImage : System.Resources.ResourceManager
+        {
+            public readonly byte[] Image = Enumerable.Range(0, 300 * 128).Select(i => (byte)(i * 7)).ToArray();
+
+            public override object GetObject(string name, System.Globalization.CultureInfo culture)
+            {
+                return name == "wifi_1_3_0_85" ? Image : null;
+            }
+        }
+
+        [Fact]
+        public void WifiChunks_PastChunk255_CarryIntoTheHighByte()
+        {
+            using (var board = new Board("04.00.C38"))
+            {
+                Form1 form = Rig.Open();
+                FieldInfo manager = typeof(Form1).Assembly.GetType("MDUpdate.Properties.Resources").GetField("resourceMan", BindingFlags.Static | BindingFlags.NonPublic);
+                object shipped = manager.GetValue(null);
+                var larger = new LargerWifiImage();
+                manager.SetValue(null, larger);
+                try
+                {
+                    Rig.Set(form, "fase_updwifi", (short)35);
+                    Rig.Call(form, "aggiorna_wifi");
+                }
+                finally
+                {
+                    manager.SetValue(null, shipped);
+                }
+                byte[] sent = board.Read(0x1000000D);
+                Assert.Equal(300 * 130, sent.Length);
+                foreach (int k in new[] { 0, 254, 255, 299 })
+                {
+                    Assert.Equal(larger.Image.Skip(128 * k).Take(128), sent.Skip(130 * k).Take(128));
+                    Assert.Equal(new[] { (byte)((k + 1) >> 8), (byte)(k + 1) }, sent.Skip(130 * k + 128).Take(2));
+                }
             }
         }
     }
