@@ -935,10 +935,11 @@ namespace QUARIRIX
                     fase_upd03 = 85;
                     fase_updble = 0;
                     break;
-                // Stays here until aggiorna_ble sets fase_updble back to -1.
+                // Stays here until aggiorna_ble sets fase_updble back to -1. A failed BLE or Wi-Fi
+                // step's state 99 has also set fase_upd03 to -1, and the sequence ends there.
                 case 85:
                     aggiorna_ble();
-                    if (fase_updble == -1)
+                    if (fase_updble == -1 && fase_upd03 != -1)
                     {
                         fase_upd03 = 90;
                         fase_updwifi = 0;
@@ -946,7 +947,7 @@ namespace QUARIRIX
                     break;
                 case 90:
                     aggiorna_wifi();
-                    if (fase_updwifi == -1)
+                    if (fase_updwifi == -1 && fase_upd03 != -1)
                         fase_upd03 = 95;
                     break;
                 case 95:
@@ -1136,7 +1137,7 @@ namespace QUARIRIX
                     break;
                 case 85:
                     aggiorna_ble();
-                    if (fase_updble == -1)
+                    if (fase_updble == -1 && fase_upd04 != -1)
                     {
                         fase_upd04 = 90;
                         fase_updwifi = 0;
@@ -1144,7 +1145,7 @@ namespace QUARIRIX
                     break;
                 case 90:
                     aggiorna_wifi();
-                    if (fase_updwifi == -1)
+                    if (fase_updwifi == -1 && fase_upd04 != -1)
                         fase_upd04 = 95;
                     break;
                 case 95:

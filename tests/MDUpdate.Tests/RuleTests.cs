@@ -233,20 +233,23 @@ namespace MDUpdate.Tests
             }
         }
 
-        [Fact]
-        public void FailedBleSend_EndsTheStepAndTheSequences()
+        [Theory]
+        [InlineData("fase_updble", 85, "Error...BLE 1")]
+        [InlineData("fase_updwifi", 90, "Error...WIFI 1")]
+        public void FailedModuleSend_EndsTheStepAndTheSequences(string step, int state, string error)
         {
             using (var board = new Board("04.00.C38"))
             {
                 Form1 form = Rig.Open();
                 board.Answering = false;
-                Rig.Set(form, "fase_upd04", (short)85);
-                Rig.Set(form, "fase_updble", (short)5);
-                Rig.Call(form, "aggiorna_ble");
-                Assert.Equal("Error...BLE 1", Rig.Get<Label>(form, "label1").Text);
-                Rig.Call(form, "aggiorna_ble");
-                Assert.Equal(-1, Rig.Get<short>(form, "fase_updble"));
+                Rig.Set(form, "fase_upd04", (short)state);
+                Rig.Set(form, step, (short)5);
+                Rig.Call(form, "aggiorna_firmware_04");
+                Assert.Equal(error, Rig.Get<Label>(form, "label1").Text);
+                Rig.Call(form, "aggiorna_firmware_04");
+                Assert.Equal(-1, Rig.Get<short>(form, step));
                 Assert.Equal(-1, Rig.Get<short>(form, "fase_upd04"));
+                Assert.Equal(error, Rig.Get<Label>(form, "label1").Text);
             }
         }
     }
