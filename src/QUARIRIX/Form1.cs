@@ -1347,11 +1347,11 @@ namespace QUARIRIX
                         // chunks and one of 104.
                         if ((i + c) > h) c = h - i;
                         for (l = 0; l < c; l++)
-                            USERT[l] = (byte)MDUpdate.Properties.Resources.wifi_1_3_0_85.GetValue(i + l);
+                            USERT[l] = MDUpdate.Properties.Resources.wifi_1_3_0_85[i + l];
                         // Two bytes of the chunk number follow the data, taken from bits 8-15 and
                         // bits 0-7 of n; chunk 3 appends 0x00, 0x03.
                         USERT[l++] = (byte)((n >> 8) & 0xff);
-                        USERT[l++] = (byte)((n & 0xff));
+                        USERT[l++] = (byte)(n & 0xff);
                         n++;
 
                         // Up to 10 tries per chunk. i moves on only after a successful send, so a
@@ -1370,7 +1370,7 @@ namespace QUARIRIX
                             i += c;
                             if (ret1wifi)
                             {
-                                label1.Text = "Updating Firmware WIFI 3 : " + (i).ToString() + "/" + MDUpdate.Properties.Resources.wifi_1_3_0_85.Length.ToString();
+                                label1.Text = "Updating Firmware WIFI 3 : " + i.ToString() + "/" + MDUpdate.Properties.Resources.wifi_1_3_0_85.Length.ToString();
                                 break;
                             }
                             else
