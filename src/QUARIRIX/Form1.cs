@@ -528,7 +528,7 @@ namespace QUARIRIX
                     // also rewrites ver2, ver2_0 and ver2_2.
                     if (!TestEra.eradll.fLink)
                     {
-                        uint uiLinked = TestEra.eradll.GetBoardLinked(TestEra.eradll.h);
+                        TestEra.eradll.GetBoardLinked(TestEra.eradll.h);
                         TestEra.eradll.SetBoardLinked(TestEra.eradll.h);
                         TestEra.eradll.fLink = true;
 
@@ -851,11 +851,8 @@ namespace QUARIRIX
                     break;
                 case 30:
                     label1.Text = "    Waiting ...";
-                    char[] drvltr = new char[2];
                     // The first character of driveMD is the drive letter.
-                    driveMD.CopyTo(0, drvltr, 0, 1);
-
-                    EjectUSB.EjectDrive(drvltr[0]);
+                    EjectUSB.EjectDrive(driveMD[0]);
                     fase_upd03 = 35;
                     break;
                 case 35:
@@ -1055,10 +1052,7 @@ namespace QUARIRIX
                     break;
                 case 30:
                     label1.Text = "    Waiting ...";
-                    char[] drvltr = new char[2];
-                    driveMD.CopyTo(0, drvltr, 0, 1);
-
-                    EjectUSB.EjectDrive(drvltr[0]);
+                    EjectUSB.EjectDrive(driveMD[0]);
                     fase_upd04 = 35;
                     break;
                 case 35:
@@ -1530,35 +1524,34 @@ namespace QUARIRIX
         {
             fixed (Byte* buff = &USERT[0])
             {
-                short mft = (short)maxFrenoPos;
                 if (ver2[0] == "04")
                 {
-                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 2000000, (402 * mft)))
+                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 2000000, (402 * maxFrenoPos)))
                     {
-                        loadTAB(buff, mft);
+                        loadTAB(buff, maxFrenoPos);
                     }
-                    bool ret1 = TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 3000000, 512);
+                    TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 3000000, 512);
                     TestEra.eradll.loadMEM_STP(buff);
 
-                    bool ret2 = TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 4000000, 512);
+                    TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 4000000, 512);
                     TestEra.eradll.loadMEM_DAT(buff);
 
-                    bool ret3 = TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 5000000, 512);
+                    TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 5000000, 512);
                     TestEra.eradll.loadMEM_RUN(buff);
                 }
                 else
                 {
-                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 100000, 402 * mft))
+                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 100000, 402 * maxFrenoPos))
                     {
-                        loadTAB(buff, mft);
+                        loadTAB(buff, maxFrenoPos);
                     }
                     if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 200000, 4))
                     {
                         loadDATA(buff);
                     }
-                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 500000, 2 * mft))
+                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 500000, 2 * maxFrenoPos))
                     {
-                        loadPOSFRENO(buff, mft);
+                        loadPOSFRENO(buff, maxFrenoPos);
                     }
                 }
             }
