@@ -494,11 +494,11 @@ namespace QUARIRIX
 
             try
             {
-                uint pcdime;
+                uint ext;
 
-                TestEra.eradll.EmergencyList = TestEra.eradll.GetEmergencyList(TestEra.eradll.h, &pcdime);
-                // Only the low byte of pcdime is kept.
-                TestEra.eradll.emergencyExt = pcdime & 0xff;
+                TestEra.eradll.EmergencyList = TestEra.eradll.GetEmergencyList(TestEra.eradll.h, &ext);
+                // Only the low byte of ext is kept.
+                TestEra.eradll.emergencyExt = ext & 0xff;
 
                 // With bit 31 set, the first two flagged ticks in a row show yellow; the third and
                 // later ones show red and clear fLink. cntA is held at 2, so it never grows.
