@@ -306,9 +306,9 @@ namespace QUARIRIX
             }
 
             tab[0].Velocita = new short[100];
-            // 31 rows is the largest maxFrenoPos, and 100 columns match the inner loops of saveTAB
-            // and loadTAB.
-            tab[0].Potenza = new short[31, 100];
+            // MAX_FRENO_LIMITE rows is the largest maxFrenoPos, and 100 columns match the inner
+            // loops of saveTAB and loadTAB.
+            tab[0].Potenza = new short[TestEra.eradll.MAX_FRENO_LIMITE, 100];
             button5.Enabled = false;
             pictureBox1.Enabled = false;
             TestEra.eradll.user_bu.Freno_Pos = new short[TestEra.eradll.MAX_FRENO_LIMITE];
