@@ -554,7 +554,7 @@ namespace QUARIRIX
                         {
                             fixed (Byte* buff = &USERT[0])
                             {
-                                if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 0, sizeof(TestEra.eradll.userdata)))
+                                if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, buff, 0, sizeof(TestEra.eradll.userdata)))
                                 {
                                     TestEra.eradll.loadUSER(buff);
                                 }
@@ -564,7 +564,7 @@ namespace QUARIRIX
                         {
                             fixed (Byte* buff = &USERT[0])
                             {
-                                if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 1000000, 512))
+                                if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, buff, 1000000, 512))
                                 {
                                     TestEra.eradll.loadUSER_3G(buff);
                                     user3G2user();
@@ -595,11 +595,11 @@ namespace QUARIRIX
         {
             fixed (Byte* buff = &USERT[0])
             {
-                if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 100000, 402 * maxFrenoPos))
+                if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, buff, 100000, 402 * maxFrenoPos))
                 {
                     loadTAB(buff, maxFrenoPos);
                 }
-                if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 200000, 2))
+                if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, buff, 200000, 2))
                 {
                     loadDATA(buff);
                 }
@@ -689,7 +689,7 @@ namespace QUARIRIX
                         // row count must not change between backup and restore.
                         saveTAB(buff, (short)maxFrenoPos);
 
-                        ret = TestEra.eradll.SendDataUser(TestEra.eradll.h, (void*)buff, 2000000, (402 * maxFrenoPos));
+                        ret = TestEra.eradll.SendDataUser(TestEra.eradll.h, buff, 2000000, (402 * maxFrenoPos));
                         if (!ret)
                         {
                             MessageBox.Show("Saving Data Table ERROR", "Saving Data ERROR", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -715,7 +715,7 @@ namespace QUARIRIX
             {
                 fixed (Byte* buff = &USERT[0])
                 {
-                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 2000000, (402 * maxFrenoPos)))
+                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, buff, 2000000, (402 * maxFrenoPos)))
                     {
 
                         loadTAB(buff, maxFrenoPos);
@@ -1177,7 +1177,7 @@ namespace QUARIRIX
                         USERT[ii] = 0x00;
                     fixed (Byte* buff = &USERT[0])
                     {
-                        ret1ble = TestEra.eradll.SendDataUser(TestEra.eradll.h, (void*)buff, 0x2000000B, 4);
+                        ret1ble = TestEra.eradll.SendDataUser(TestEra.eradll.h, buff, 0x2000000B, 4);
                     }
                     if (ret1ble)
                     {
@@ -1210,7 +1210,7 @@ namespace QUARIRIX
                         {
                             fixed (Byte* buff = &USERT[0])
                             {
-                                ret1ble = TestEra.eradll.SendDataUser(TestEra.eradll.h, (void*)buff, 0x2000000D, c);
+                                ret1ble = TestEra.eradll.SendDataUser(TestEra.eradll.h, buff, 0x2000000D, c);
                             }
                             if (ret1ble)
                                 break;
@@ -1234,7 +1234,7 @@ namespace QUARIRIX
                 case 25:
                     fixed (Byte* buff = &USERT[0])
                     {
-                        ret1ble = TestEra.eradll.SendDataUser(TestEra.eradll.h, (void*)buff, 0x2000000A, 4);
+                        ret1ble = TestEra.eradll.SendDataUser(TestEra.eradll.h, buff, 0x2000000A, 4);
                     }
                     if (ret1ble)
                     {
@@ -1286,7 +1286,7 @@ namespace QUARIRIX
                         USERT[ii] = 0x00;
                     fixed (Byte* buff = &USERT[0])
                     {
-                        ret1wifi = TestEra.eradll.SendDataUser(TestEra.eradll.h, (void*)buff, 0x1000000B, 4);
+                        ret1wifi = TestEra.eradll.SendDataUser(TestEra.eradll.h, buff, 0x1000000B, 4);
                     }
                     if (ret1wifi)
                     {
@@ -1309,7 +1309,7 @@ namespace QUARIRIX
                 case 20:
                     fixed (Byte* buff = &USERT[0])
                     {
-                        ret1wifi = TestEra.eradll.SendDataUser(TestEra.eradll.h, (void*)buff, 0x1000000C, 4);
+                        ret1wifi = TestEra.eradll.SendDataUser(TestEra.eradll.h, buff, 0x1000000C, 4);
                     }
                     if (ret1wifi)
                     {
@@ -1357,9 +1357,9 @@ namespace QUARIRIX
                                 // Builds below 10 get only the data, without the two trailing
                                 // number bytes.
                                 if (ver2_2 < 10)
-                                    ret1wifi = TestEra.eradll.SendDataUser(TestEra.eradll.h, (void*)buff, 0x1000000D, c);
+                                    ret1wifi = TestEra.eradll.SendDataUser(TestEra.eradll.h, buff, 0x1000000D, c);
                                 else
-                                    ret1wifi = TestEra.eradll.SendDataUser(TestEra.eradll.h, (void*)buff, 0x1000000D, c + 2);
+                                    ret1wifi = TestEra.eradll.SendDataUser(TestEra.eradll.h, buff, 0x1000000D, c + 2);
                             }
                             i += c;
                             if (ret1wifi)
@@ -1394,7 +1394,7 @@ namespace QUARIRIX
                 case 50:
                     fixed (Byte* buff = &USERT[0])
                     {
-                        ret1wifi = TestEra.eradll.SendDataUser(TestEra.eradll.h, (void*)buff, 0x1000000E, 4);
+                        ret1wifi = TestEra.eradll.SendDataUser(TestEra.eradll.h, buff, 0x1000000E, 4);
                     }
                     if (ret1wifi)
                     {
@@ -1417,7 +1417,7 @@ namespace QUARIRIX
                 case 65:
                     fixed (Byte* buff = &USERT[0])
                     {
-                        ret1wifi = TestEra.eradll.SendDataUser(TestEra.eradll.h, (void*)buff, 0x1000000A, 4);
+                        ret1wifi = TestEra.eradll.SendDataUser(TestEra.eradll.h, buff, 0x1000000A, 4);
                     }
                     if (ret1wifi)
                     {
@@ -1526,30 +1526,30 @@ namespace QUARIRIX
             {
                 if (ver2[0] == "04")
                 {
-                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 2000000, (402 * maxFrenoPos)))
+                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, buff, 2000000, (402 * maxFrenoPos)))
                     {
                         loadTAB(buff, maxFrenoPos);
                     }
-                    TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 3000000, 512);
+                    TestEra.eradll.RecvDataUser(TestEra.eradll.h, buff, 3000000, 512);
                     TestEra.eradll.loadMEM_STP(buff);
 
-                    TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 4000000, 512);
+                    TestEra.eradll.RecvDataUser(TestEra.eradll.h, buff, 4000000, 512);
                     TestEra.eradll.loadMEM_DAT(buff);
 
-                    TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 5000000, 512);
+                    TestEra.eradll.RecvDataUser(TestEra.eradll.h, buff, 5000000, 512);
                     TestEra.eradll.loadMEM_RUN(buff);
                 }
                 else
                 {
-                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 100000, 402 * maxFrenoPos))
+                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, buff, 100000, 402 * maxFrenoPos))
                     {
                         loadTAB(buff, maxFrenoPos);
                     }
-                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 200000, 4))
+                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, buff, 200000, 4))
                     {
                         loadDATA(buff);
                     }
-                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, (void*)buff, 500000, 2 * maxFrenoPos))
+                    if (TestEra.eradll.RecvDataUser(TestEra.eradll.h, buff, 500000, 2 * maxFrenoPos))
                     {
                         loadPOSFRENO(buff, maxFrenoPos);
                     }
