@@ -832,7 +832,6 @@ namespace QUARIRIX
                                 else if (ver2[2].StartsWith("B"))
                                     dest.Write(MDUpdate.Properties.Resources.firmware_03_xx_B41, 0, MDUpdate.Properties.Resources.firmware_03_xx_B41.Length);
                             }
-                            dest.Close();
                         }
                         fase_upd03 = 25;
                     }
@@ -1034,7 +1033,6 @@ namespace QUARIRIX
                                 dest.Write(MDUpdate.Properties.Resources.firmware_04_xx_C41, 0, MDUpdate.Properties.Resources.firmware_04_xx_C41.Length);
                             else if (ver2[2].StartsWith("D"))
                                 dest.Write(MDUpdate.Properties.Resources.firmware_04_xx_D41, 0, MDUpdate.Properties.Resources.firmware_04_xx_D41.Length);
-                            dest.Close();
                         }
                         fase_upd04 = 25;
                     }
